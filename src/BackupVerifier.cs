@@ -55,7 +55,7 @@ namespace BackupVerifier
 			//Open the File stream
 			try 
 			{
-				m_fs = new FileStream( "" + FileName + "", FileMode.Open, FileAccess.Read, FileShare.Read );
+				m_fs = new FileStream( FileName, FileMode.Open, FileAccess.Read, FileShare.Read );
 				m_br = new BinaryReader( m_fs );
 			}
 			catch ( Exception e )
