@@ -25,7 +25,7 @@ namespace BackupVerifier
 		const int m_JET_BaseName_Length = 3;
 		const int m_Max_Path_Length = 260;
 
-		const UInt64 m_Max_Bytes_Read = ( UInt64 )long.MaxValue;
+		const UInt64 m_Max_Bytes_Read = long.MaxValue;
 
 		String m_Error_FS_Signature = "Error Occured: The FileStream Signature is not Correct.";
 		String m_Error_FS_EOF_Signature = "Error Occured: The FileStream EOF Signature is not Correct.";
@@ -428,7 +428,7 @@ namespace BackupVerifier
 		[STAThread]
 		static int Main(string[] args)
 		{
-			if ((args.Length < 1))
+			if (args.Length < 1)
 			{
 				Console.WriteLine("You have to put the file you want to verify.  Usage: BackupVerifier filename");
 				return 0;
