@@ -144,7 +144,7 @@ namespace BackupVerifier
 			}
 		}
 
-		// ConverttoULong
+		// ConvertToULong
 		// This procedure receives a Low and High number
 		// and forms a UlongNum from it.
 		// PARAMTER:
